@@ -3,7 +3,6 @@ using System.Runtime.InteropServices.ComTypes;
 using AltRDP.Core;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
-using Vortice.MediaFoundation;
 
 namespace AltRDP.Media;
 
