@@ -16,7 +16,7 @@ typedef struct { UINT Width, Height, MipLevels, ArraySize, Format, SampleCount, 
 typedef struct { const unsigned char *pSysMem; UINT SysMemPitch, SysMemSlicePitch; } SUBRESOURCE_DATA;
 typedef struct { unsigned char *pData; UINT RowPitch, DepthPitch; } MAPPED_SUBRESOURCE;
 
-enum { FORMAT_B8G8R8A8_UNORM = 87, FORMAT_NV12 = 103, E_NOINTERFACE = (int)0x80004002 };
+enum { FORMAT_NV12 = 103 };
 
 static const GUID IID_IDXGIDevice = { 0x54ec77fa, 0x1377, 0x44e6, { 0x8c, 0x32, 0x88, 0xfd, 0x5f, 0x44, 0xc8, 0x4c } };
 static const GUID IID_IDXGIDevice1 = { 0x77db970f, 0x6276, 0x48ba, { 0xba, 0x28, 0x07, 0x01, 0x43, 0xb4, 0x39, 0x2c } };
