@@ -194,10 +194,14 @@ public sealed class VideoRenderer : IDisposable
         width = Math.Max(1, width);
         height = Math.Max(1, height);
         if (width == _viewW && height == _viewH) return;
-        _rtv.Dispose();
-        _swapChain.ResizeBuffers(2, (uint)width, (uint)height, Format.B8G8R8A8_UNorm, SwapChainFlags.None);
-        CreateBackBufferView();
-        _viewW = width; _viewH = height;
+        lock (_ctxLock)
+        {
+            _context.OMSetRenderTargets(0, [], null);   // The bound view holds the buffers; unbound, they resize.
+            _rtv.Dispose();
+            _swapChain.ResizeBuffers(2, (uint)width, (uint)height, Format.B8G8R8A8_UNorm, SwapChainFlags.None);
+            CreateBackBufferView();
+            _viewW = width; _viewH = height;
+        }
     }
 
     /// <summary>Cursor position in NV12 frame coords. Hidden with null.</summary>

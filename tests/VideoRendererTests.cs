@@ -117,10 +117,14 @@ public sealed class VideoRendererTests : IDisposable
     }
 
     [Fact]
-    public void ZoomAfterResizeKeepsThePointInTheNewView()
+    public void ResizeAfterAFrameResizesTheSwapchainAndZoomKeepsThePoint()
     {
         _renderer.Render(_decoded, 1, W, H);
         _renderer.Resize(800, 600);
+        Marshal.ThrowExceptionForHR(Marshal.QueryInterface(_renderer.SwapChainNativePointer, typeof(IDXGISwapChain1).GUID, out nint pointer));
+        using (var swapChain = new IDXGISwapChain1(pointer))
+        using (var back = swapChain.GetBuffer<ID3D11Texture2D>(0))
+            Assert.Equal((800u, 600u), (back.Description.Width, back.Description.Height));
         var before = Transform(800, 600).ViewToFrame(200, 150);
         _renderer.ZoomAt(200, 150, 3);
         var after = Transform(800, 600).ViewToFrame(200, 150);

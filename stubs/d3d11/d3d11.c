@@ -3,7 +3,9 @@
  * rebuilt: it exports D3D11CreateDevice and D3DCompile and hands out COM objects whose tables fill only
  * the slots that AltRDP.Media calls, in the Windows SDK's slot order; the other slots stay empty.
  * Textures and buffers own real memory that Map, CopySubresourceRegion and CopyResource work on.
- * Pipeline state, Clear, Draw and Present do nothing; D3DCompile returns the source text as the blob.
+ * A view holds its resource, and the context its bound render target, as the runtime does; ResizeBuffers
+ * refuses while its back buffer is held so. Other pipeline state, Clear, Draw and Present do nothing;
+ * D3DCompile returns the source text as the blob.
  * The device, its context and the DXGI device, adapter and factory hold no state and are static;
  * every other object is freed by Release at zero. */
 #include <stdlib.h>
@@ -22,7 +24,7 @@ static const GUID IID_IDXGIDevice = { 0x54ec77fa, 0x1377, 0x44e6, { 0x8c, 0x32, 
 static const GUID IID_IDXGIDevice1 = { 0x77db970f, 0x6276, 0x48ba, { 0xba, 0x28, 0x07, 0x01, 0x43, 0xb4, 0x39, 0x2c } };
 
 /* One shape for every object: a texture or buffer uses desc/pitch/slice/mem, a blob mem/slice,
- * a swapchain back/matrix. */
+ * a swapchain back/matrix, a view back. */
 typedef struct Obj
 {
     void **vtbl;
@@ -30,7 +32,7 @@ typedef struct Obj
     TEXTURE2D_DESC desc;
     UINT pitch, slice;      /* row pitch and bytes per subresource */
     unsigned char *mem;
-    struct Obj *back;       /* swapchain's back buffer */
+    struct Obj *back;       /* swapchain's back buffer, or a view's resource */
     float matrix[6];        /* swapchain's DXGI_MATRIX_3X2_F */
 } Obj;
 
@@ -108,7 +110,12 @@ static HRESULT create_buffer(void *device, const UINT *desc, const void *init, v
     return created(b, out);
 }
 
-static HRESULT create_view(void *device, void *resource, const void *desc, void **out) { return created(new_obj(plain_vt), out); }
+static HRESULT create_view(void *device, Obj *resource, const void *desc, void **out)
+{
+    Obj *view = new_obj(plain_vt);
+    add_ref(view->back = resource);
+    return created(view, out);
+}
 static HRESULT create_shader(void *device, const void *code, size_t size, void *linkage, void **out) { return created(new_obj(plain_vt), out); }
 static HRESULT create_state(void *device, const void *desc, void **out) { return created(new_obj(plain_vt), out); }
 
@@ -129,6 +136,7 @@ static void new_back_buffer(Obj *sc, UINT width, UINT height, UINT format)
 static HRESULT swapchain_resize_buffers(Obj *sc, UINT count, UINT width, UINT height, UINT format, UINT flags)
 {
     UINT keep = format ? format : sc->back->desc.Format;
+    if (sc->back->refs > 1) return (HRESULT)0x887a0001;   /* DXGI_ERROR_INVALID_CALL */
     release(sc->back);
     new_back_buffer(sc, width, height, keep);
     return 0;
@@ -209,10 +217,19 @@ static void context_copy_resource(void *context, Obj *dst, Obj *src)
         copy_slice(dst, s, src, s);
 }
 
+static Obj *bound_target;
+
+static void context_set_targets(void *context, UINT count, Obj **views, void *depth)
+{
+    if (count && views[0]) add_ref(views[0]);
+    if (bound_target) release(bound_target);
+    bound_target = count ? views[0] : NULL;
+}
+
 static void *context_vt[51] = {
     query_self, static_ref, static_ref,
     [7] = nop, [8] = nop, [9] = nop, [10] = nop, [11] = nop, [13] = nop,
-    [14] = context_map, [15] = nop, [17] = nop, [24] = nop, [33] = nop, [35] = nop, [44] = nop,
+    [14] = context_map, [15] = nop, [17] = nop, [24] = nop, [33] = context_set_targets, [35] = nop, [44] = nop,
     [46] = context_copy_region, [47] = context_copy_resource, [50] = nop,
 };
 static Obj context = { context_vt };
