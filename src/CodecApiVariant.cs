@@ -8,4 +8,5 @@ internal struct CodecApiVariant
     public ushort r3;
     public uint val;
     public uint pad;
+    public nint pad2;     // The union is two pointers wide: VARIANT is 24 bytes in a 64-bit process.
 }
