@@ -42,6 +42,13 @@ public sealed class VideoRendererTests : IDisposable
     private ViewportTransform Transform(int viewW = 1280, int viewH = 720) =>
         new(W, H, viewW, viewH, _renderer.ZoomScale, _renderer.PanOffsetX, _renderer.PanOffsetY);
 
+    // As the UI takes the swapchain: IDXGISwapChain2 from SwapChainNativePointer.
+    private IDXGISwapChain2 SwapChain()
+    {
+        Marshal.ThrowExceptionForHR(Marshal.QueryInterface(_renderer.SwapChainNativePointer, typeof(IDXGISwapChain2).GUID, out nint pointer));
+        return new IDXGISwapChain2(pointer);
+    }
+
     private void AssertCaptured(int slice)
     {
         var frame = _renderer.CaptureFrame()!;
@@ -121,8 +128,7 @@ public sealed class VideoRendererTests : IDisposable
     {
         _renderer.Render(_decoded, 1, W, H);
         _renderer.Resize(800, 600);
-        Marshal.ThrowExceptionForHR(Marshal.QueryInterface(_renderer.SwapChainNativePointer, typeof(IDXGISwapChain1).GUID, out nint pointer));
-        using (var swapChain = new IDXGISwapChain1(pointer))
+        using (var swapChain = SwapChain())
         using (var back = swapChain.GetBuffer<ID3D11Texture2D>(0))
             Assert.Equal((800u, 600u), (back.Description.Width, back.Description.Height));
         var before = Transform(800, 600).ViewToFrame(200, 150);
@@ -135,9 +141,7 @@ public sealed class VideoRendererTests : IDisposable
     [Fact]
     public void CompositionScaleSetsTheSwapchainMatrixToItsInverse()
     {
-        // As the UI takes the swapchain: IDXGISwapChain2 from SwapChainNativePointer.
-        Marshal.ThrowExceptionForHR(Marshal.QueryInterface(_renderer.SwapChainNativePointer, typeof(IDXGISwapChain2).GUID, out nint pointer));
-        using var swapChain = new IDXGISwapChain2(pointer);
+        using var swapChain = SwapChain();
 
         _renderer.SetCompositionScale(2);
         Assert.Equal(new Matrix3x2(0.5f, 0, 0, 0.5f, 0, 0), swapChain.MatrixTransform);
