@@ -6,7 +6,6 @@ using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
-using ID3D11Device = Vortice.Direct3D11.ID3D11Device;
 
 namespace AltRDP.Media;
 
